@@ -1,0 +1,179 @@
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Belvero.Source
+{
+    public class NetScan
+    {
+        public delegate void DeviceReceivedHandler(Device device);
+        public static event DeviceReceivedHandler OnNewDeviceReceived;
+
+        public class Device
+        {
+            public string Name { get; set; }
+            public string Model { get; set; }
+            public string SerialNumber { get; set; }
+            public string VpnAddress { get; set; }
+            public string IpAddress { get; set; }
+            public string MacAddress { get; set; }
+            public string ImagePath
+            {
+                get
+                {
+                    return "pack://application:,,,/Assets/Images/" + Model + ".png";
+                }
+            }
+
+            public Device()
+            {
+                Name = string.Empty;
+                Model = string.Empty;
+                SerialNumber = string.Empty;
+                VpnAddress = string.Empty;
+                IpAddress = string.Empty;
+                MacAddress = string.Empty;
+            }
+        }
+
+        private static CancellationTokenSource _CtsScan;
+        private static List<Task> _Tasks;
+
+        private static void WaitEndTasks()
+        {
+            DateTime startTime = DateTime.Now;
+
+            while (((DateTime.Now - startTime).TotalSeconds < 5) && _Tasks.Where(x => !x.IsCompleted).Count() > 0)
+            {
+                System.Threading.Thread.Sleep(TimeSpan.FromMilliseconds(100));
+            }
+        }
+
+        public static void ScanDevices()
+        {
+            if(_Tasks == null)
+            {
+                _Tasks = new List<Task>();
+            }
+
+            WaitEndTasks();
+
+            _CtsScan = new CancellationTokenSource();
+
+            NetworkInterface[] networkInterfaces = NetworkInterface.GetAllNetworkInterfaces();
+
+            for (int i = 0; i < networkInterfaces.Length; i++)
+            {
+                NetworkInterface networkInterface = networkInterfaces[i];
+                if ((networkInterface.OperationalStatus == OperationalStatus.Up) && (networkInterface.NetworkInterfaceType != NetworkInterfaceType.Loopback))
+                {
+                    Task ts = Task.Factory.StartNew(() =>
+                    {
+                        LogService.WriteLog(LogService.Levels.Info, "Netscan: interface " + networkInterface.Name + ", scan started");
+
+                        UdpClient updClient = new UdpClient();
+                        updClient.EnableBroadcast = true;
+
+                        try
+                        {
+                            using (CancellationTokenRegistration ctr = _CtsScan.Token.Register(System.Threading.Thread.CurrentThread.Abort))
+                            {
+                                foreach (UnicastIPAddressInformation ipAddress in networkInterface.GetIPProperties().UnicastAddresses)
+                                {
+                                    if (ipAddress.Address.AddressFamily == AddressFamily.InterNetwork)
+                                    {
+                                        updClient.Client.Bind(new IPEndPoint(ipAddress.Address, 50100));
+                                        updClient.Client.ReceiveTimeout = (int)new TimeSpan(0, 0, 0, 5).TotalMilliseconds;
+                                        updClient.Client.SendTimeout = (int)new TimeSpan(0, 0, 0, 5).TotalMilliseconds;
+
+                                        IPEndPoint endpoint = new IPEndPoint(0, 0);
+
+
+                                        string broadcast = "Solvano Payment Service II";
+                                        byte[] data = Encoding.ASCII.GetBytes(broadcast);
+                                       
+                                        updClient.Send(data, data.Length, new IPEndPoint(IPAddress.Broadcast, 50100));
+
+                                        try
+                                        {
+                                            while (true)
+                                            {
+                                                byte[] buffer = updClient.Receive(ref endpoint);
+
+                                                string r = Encoding.ASCII.GetString(buffer);
+
+                                                if (r.StartsWith("Solvano"))
+                                                {
+                                                    if (r.Contains("#"))
+                                                    {
+                                                        string[] tmpQueryString = r.Split('#');
+
+                                                        OnNewDeviceReceived?.Invoke(new Device
+                                                        {
+                                                            Model = tmpQueryString[1],
+                                                            SerialNumber = tmpQueryString[2],
+                                                            VpnAddress = tmpQueryString[3],
+                                                            MacAddress = tmpQueryString[4],
+                                                            IpAddress = endpoint.Address.ToString()
+                                                        });
+
+                                                    }
+                                                }
+                                            }
+                                        }
+                                        catch (SocketException ex)
+                                        {
+                                            if (ex.SocketErrorCode != SocketError.TimedOut)
+                                            {
+                                                throw;
+                                            }
+                                        }
+                                    }
+                                }
+                            }
+                        }
+                        catch (ThreadAbortException ex)
+                        {
+                            LogService.WriteLog(LogService.Levels.Info, "Netscan: interface " + networkInterface.Name + ", scan aborted");
+                        }
+                        catch (Exception ex)
+                        {
+                            LogService.WriteLog(LogService.Levels.Error, "Netscan exception: interface " + networkInterface.Name + ", message " + ex.Message);
+                        }
+                        finally
+                        {
+                            updClient.Client.Shutdown(SocketShutdown.Both);
+                            updClient.Client.Dispose();
+                            updClient.Dispose();
+
+                            LogService.WriteLog(LogService.Levels.Info, "Netscan: interface " + networkInterface.Name + ", scan completed");
+                        }
+                    });
+
+                    _Tasks.Add(ts);
+                }
+            }
+
+            WaitEndTasks();
+        }
+
+        public static void AbortScan()
+        {
+            try
+            {
+                if(_CtsScan != null)
+                {
+                    _CtsScan.Cancel();
+                }
+            }
+            catch (Exception ex) {}
+        }
+    }
+}
