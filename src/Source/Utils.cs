@@ -47,7 +47,7 @@ namespace Belvero.Source
 			return path + Path.DirectorySeparatorChar;
 		}
 
-		public static string RemoveFolderEndSeparator(string name)
+		public static string RemoveFolderEndSeparator(this string name)
 		{
 			while (name.EndsWith(Path.DirectorySeparatorChar.ToString() ?? ""))
 				name = name.Remove(name.Length - 1, 1);

@@ -75,7 +75,7 @@ namespace Belvero.Windows
                     {
                         // Only recycler denominations are checked. A zero float level is skipped,
                         // which also keeps the division below from dividing by zero.
-                        if (Denomination.Routing != SolvanoApi.Denomination.Routings.Recycler || Denomination.FloatLevel == 0)
+                        if (Denomination.Routing != SolvanoApi.Denomination.Routings.Recycle || Denomination.FloatLevel == 0)
                             continue;
                         // This is integer percent of the float level. Level 10 of 50 gives exactly
                         // 20 and is reported. Level 11 of 50 gives 22 and is skipped.
@@ -488,7 +488,7 @@ namespace Belvero.Windows
                         Level = AllDenomination.Level,
                         Currency = AllDenomination.Currency,
                         Type = (AllDenomination.Type == SolvanoApi.Denomination.Types.Coin) ? FileWatcher.Denomination.Types.Coin : FileWatcher.Denomination.Types.Note,
-                        Routing = (AllDenomination.Routing == SolvanoApi.Denomination.Routings.Recycler) ? FileWatcher.Denomination.Routings.Recycler : FileWatcher.Denomination.Routings.Cashbox
+                        Routing = (AllDenomination.Routing == SolvanoApi.Denomination.Routings.Recycle) ? FileWatcher.Denomination.Routings.Recycle : FileWatcher.Denomination.Routings.Cashbox
                     });
                 }
             }

@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using Belvero.Source;
-using Belvero.Source.SolvanoApi;
+using static Belvero.Source.SolvanoApi;
 
 namespace Belvero.Windows
 {
