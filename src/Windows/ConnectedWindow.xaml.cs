@@ -727,13 +727,13 @@ namespace Belvero.Windows
                         Api.StopRefill();
                         break;
                 }
+                return true;
             }
             catch (Exception ex)
             {
                 LogService.WriteLog(LogService.Levels.Error, ex.ToString());
             }
 
-            // This always returns false, whether or not the command was started.
             return false;
         }
 
@@ -763,13 +763,13 @@ namespace Belvero.Windows
                 throw new Exception("Invalid amount: " + Amount.ToString());
 
             // The sign selects the operation: negative goes to withdrawal and positive to payment.
-            // The amount is passed on unchanged. Both run on the thread pool, because the handlers
-            // block with their poll loops.
+            // A withdrawal gets the absolute value, as from a negative subtotale. Both run on the
+            // thread pool, because the handlers block with their poll loops.
             if (Amount < 0)
             {
                 Task.Run(new Action(delegate ()
                 {
-                    SolvanoWatcher_OnWithdrawalRequest(Amount);
+                    SolvanoWatcher_OnWithdrawalRequest(Math.Abs(Amount));
                 }));
             }
             else
