@@ -1,0 +1,51 @@
+using Belvero.Source;
+using System;
+using System.Collections.Concurrent;
+using System.Net.Http;
+using System.Text;
+using Xunit;
+
+namespace Belvero.Tests
+{
+    /// <summary>
+    /// Runs against the stand-in update server of stubs/UpdateServer, which the test namespace
+    /// reaches under Updater's own address.
+    /// </summary>
+    [Collection("Data")]
+    public class UpdaterTests
+    {
+        private static void Releases(string json)
+        {
+            using (var client = new HttpClient())
+            using (var content = new StringContent(json, Encoding.UTF8, "application/json"))
+                client.PostAsync(new Uri(new Uri(Updater.ApiUrl), "/sim/Releases"), content).Result.EnsureSuccessStatusCode();
+        }
+
+        [Fact]
+        public void ScanUpdateListsOnlyNewerReleases()
+        {
+            var raised = new BlockingCollection<string>();
+            var updater = new Updater();
+            updater.UpdateFound += () => raised.Add("found");
+            updater.UpdateNotFound += () => raised.Add("not found");
+            updater.Initialize();
+            try
+            {
+                Releases("[{\"v\":" + App.Version + ",\"t\":\"This one\"},{\"v\":" + (App.Version + 1) + ",\"t\":\"Faster payments\"},{\"v\":" + (App.Version + 2) + ",\"t\":\"Queue status\"}]");
+                updater.ScanUpdate();
+                Assert.True(raised.TryTake(out string result, TimeSpan.FromSeconds(15)));
+                Assert.Equal("found", result);
+                Assert.Equal(" - Faster payments" + Environment.NewLine + " - Queue status", updater.Changelog);
+
+                Releases("[{\"v\":" + (App.Version - 1) + ",\"t\":\"Older\"},{\"v\":" + App.Version + ",\"t\":\"This one\"}]");
+                updater.ScanUpdate();
+                Assert.True(raised.TryTake(out result, TimeSpan.FromSeconds(15)));
+                Assert.Equal("not found", result);
+            }
+            finally
+            {
+                updater.Deinitialize();
+            }
+        }
+    }
+}
