@@ -31,9 +31,17 @@ namespace Belvero.Tests
         /// </summary>
         internal static void Insert(int value)
         {
+            Control("https://" + Address + ":50301/sim/Insert", "{\"value\":" + value + "}");
+        }
+
+        /// <summary>
+        /// Posts to a stand-in's own control, outside the API the program calls.
+        /// </summary>
+        internal static void Control(string url, string json)
+        {
             using (var client = new HttpClient())
-            using (var content = new StringContent("{\"value\":" + value + "}", Encoding.UTF8, "application/json"))
-                client.PostAsync("https://" + Address + ":50301/sim/Insert", content).Result.EnsureSuccessStatusCode();
+            using (var content = new StringContent(json, Encoding.UTF8, "application/json"))
+                client.PostAsync(url, content).Result.EnsureSuccessStatusCode();
         }
 
         internal static Transaction LastWhenIdle(SolvanoApi api)

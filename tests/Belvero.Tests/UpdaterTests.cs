@@ -1,8 +1,6 @@
 using Belvero.Source;
 using System;
 using System.Collections.Concurrent;
-using System.Net.Http;
-using System.Text;
 using Xunit;
 
 namespace Belvero.Tests
@@ -16,9 +14,7 @@ namespace Belvero.Tests
     {
         private static void Releases(string json)
         {
-            using (var client = new HttpClient())
-            using (var content = new StringContent(json, Encoding.UTF8, "application/json"))
-                client.PostAsync(new Uri(new Uri(Updater.ApiUrl), "/sim/Releases"), content).Result.EnsureSuccessStatusCode();
+            MachineTests.Control(new Uri(new Uri(Updater.ApiUrl), "/sim/Releases").ToString(), json);
         }
 
         [Fact]
