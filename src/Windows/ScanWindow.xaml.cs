@@ -166,7 +166,7 @@ namespace Belvero.Windows
             {
                 try
                 {
-                    fi.Create();
+                    fi.Create().Close();
                 }
                 catch (Exception ex2)
                 {
