@@ -343,6 +343,17 @@ namespace Belvero.Source
             {
                 LogService.WriteLog(LogService.Levels.Error, ex.ToString());
             }
+
+            try
+            {
+                // The request is removed once handled, so the next checklevels.txt raises a new
+                // Created event.
+                File.Delete(e.FullPath);
+            }
+            catch (Exception ex)
+            {
+                LogService.WriteLog(LogService.Levels.Error, ex.ToString());
+            }
         }
 
         private void CmdWatcher_Created(object sender, FileSystemEventArgs e)
@@ -602,7 +613,7 @@ namespace Belvero.Source
         {
             try
             {
-                if (File.Exists($"{this.PathWatcherFolder}annulla.txt")) File.Delete($"{this.PathWatcherFolder}annulla.txt");
+                if (File.Exists($"{this.PathWatcherFolder}subtotale.txt")) File.Delete($"{this.PathWatcherFolder}subtotale.txt");
             }
             catch (Exception ex)
             {
@@ -614,7 +625,7 @@ namespace Belvero.Source
         {
             try
             {
-                if (File.Exists($"{this.PathWatcherFolder}subtotale.txt")) File.Delete($"{this.PathWatcherFolder}subtotale.txt");
+                if (File.Exists($"{this.PathWatcherFolder}annulla.txt")) File.Delete($"{this.PathWatcherFolder}annulla.txt");
             }
             catch (Exception ex)
             {

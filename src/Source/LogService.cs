@@ -50,6 +50,8 @@ namespace Belvero.Source
         }
 
         private static List<LogEntry> LogMessages;
+        // Guards LogMessages: threads add while the writer task reads and removes.
+        private static readonly object LogMessagesLock = new object();
         public static bool Deinitialized { get; set; }
 
         /// <summary>
@@ -78,7 +80,8 @@ namespace Belvero.Source
                     if (!Directory.Exists(LogService.FullDirectoryLog)) Directory.CreateDirectory(LogService.FullDirectoryLog, App.EveryoneDirectorySecurity);
 
                     // Cerco la voce di log piu' vecchia.
-                    var obj = LogMessages.OrderBy(x => x.Timestamp).First();
+                    LogEntry obj;
+                    lock (LogMessagesLock) obj = LogMessages.OrderBy(x => x.Timestamp).First();
 
                     // Creo il file su cui creare la voce di log.
                     var path = $@"{LogService.FullDirectoryLog}{obj.Timestamp.ToString("yyyy-MM-dd")}.txt";
@@ -92,9 +95,9 @@ namespace Belvero.Source
                     catch (Exception)
                     {
                         Thread.Sleep(TimeSpan.FromSeconds(1));
-                        // If the file stays locked, the writer loop ends. Entries queued after
-                        // that are never written.
-                        break;
+                        // While the file stays locked, the same entry is retried every few
+                        // seconds.
+                        continue;
                     }
 
                     // Creo la voce di log.
@@ -109,7 +112,7 @@ namespace Belvero.Source
                         continue;
                     }
 
-                    LogMessages.RemoveAt(0);
+                    lock (LogMessagesLock) LogMessages.Remove(obj);
                 }
             });
         }
@@ -124,11 +127,14 @@ namespace Belvero.Source
 
         public static void WriteLog(Levels level, string message)
         {
-            LogMessages.Add(new LogEntry()
+            lock (LogMessagesLock)
             {
-                Timestamp = DateTime.Now,
-                Message = $" [{level.ToString()}] " + message + Environment.NewLine,
-            });
+                LogMessages.Add(new LogEntry()
+                {
+                    Timestamp = DateTime.Now,
+                    Message = $" [{level.ToString()}] " + message + Environment.NewLine,
+                });
+            }
         }
     }
 }

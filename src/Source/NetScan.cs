@@ -111,7 +111,7 @@ namespace Belvero.Source
 
                                                 if (r.StartsWith("Solvano"))
                                                 {
-                                                    if (r.Contains("#"))
+                                                    if (r.Split('#').Length > 4)
                                                     {
                                                         string[] tmpQueryString = r.Split('#');
 

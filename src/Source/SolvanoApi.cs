@@ -212,10 +212,12 @@ namespace Belvero.Source
             // keeps the previous ones.
             token = PostCommand<JObject>("user/Login", obj, null, true)["token"].ToString();
             // Marking the client as logged in here stops the next successful renewal from raising
-            // ConnectionEstabilished again.
+            // ConnectionEstabilished again. A login after ConnectionLost raises it here instead.
+            bool wasloggedin = isloggedin;
             isloggedin = true;
             this.username = username;
             this.password = password;
+            if (!wasloggedin) ConnectionEstabilished?.Invoke();
         }
         public void RenewToken()
         {

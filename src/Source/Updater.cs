@@ -186,7 +186,8 @@ namespace Belvero.Source
 
                             byte[] update = response.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
 
-                            string update_fileName = Path.GetFileName(response.Content.Headers.ContentDisposition?.FileName);
+                            // The name usually comes quoted, as in filename="client.zip".
+                            string update_fileName = Path.GetFileName(response.Content.Headers.ContentDisposition?.FileName?.Trim('"'));
                             if (string.IsNullOrEmpty(update_fileName) || update_fileName == "." || update_fileName == "..")
                                 throw new Exception("Invalid update file name " + update_fileName);
 

@@ -156,11 +156,11 @@ namespace Belvero.Source
     List<UserSetting> list = null;
     if (File.Exists(FullFilename)) {
      try {
-      // An unreadable file counts as empty, so the write below replaces it and drops the other
-      // users' entries.
       list = JArray.Parse(File.ReadAllText(FullFilename)).ToObject<List<UserSetting>>();
      }
      catch (Exception) {
+      // An unreadable file is left as it is, so the other users' entries are not lost.
+      return;
      }
     }
     if (list == null) {

@@ -27,8 +27,10 @@ namespace Belvero.Source
 					dispatcher.Invoke(act);
 
 			}
-			catch (Exception)
-			{ }
+			catch (Exception ex)
+			{
+				LogService.WriteLog(LogService.Levels.Error, ex.ToString());
+			}
 		}
 
 		// Restituisce la stringa in base alla lingua impostata

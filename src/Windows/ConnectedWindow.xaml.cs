@@ -19,7 +19,6 @@ namespace Belvero.Windows
         FileWatcher SolvanoWatcher;
         bool CloseRequest;
         NotificationWindow NotificationWindow;
-        PaymentWindow PaymentWindow;
         Updater Updater;
         KeyboardWindow KeyboardWindow;
         private int _TotalPayment;
@@ -115,6 +114,9 @@ namespace Belvero.Windows
 
         private void SolvanoWatcher_OnPaymentRequest(int Amount)
         {
+            // Each payment has its own window, so payments queued side by side do not close or
+            // update each other's.
+            PaymentWindow PaymentWindow = null;
             try
             {
                 SolvanoApi.Transaction Transaction = new SolvanoApi.Transaction();
@@ -320,8 +322,7 @@ namespace Belvero.Windows
                 LogService.WriteLog(LogService.Levels.Error, "Payment execution failed: " + ex.ToString());
             }
 
-            // Cleanup runs whether the payment finished or failed. The window reference is cleared
-            // so the next payment creates a new one.
+            // Cleanup runs whether the payment finished or failed.
             if (PaymentWindow != null)
             {
                 Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
@@ -349,6 +350,7 @@ namespace Belvero.Windows
 
         private void SolvanoWatcher_OnWithdrawalRequest(int Amount)
         {
+            PaymentWindow PaymentWindow = null;
             try
             {
                 SolvanoApi.Transaction Transaction = new SolvanoApi.Transaction();

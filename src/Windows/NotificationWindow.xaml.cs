@@ -96,17 +96,21 @@ namespace Belvero.Windows
                 });
             }
             // QueueNotify is assigned inside a synchronous dispatcher call, so it is set by the
-            // time these lines run.
-            if (qPos == 0)
+            // time these lines run. They touch the control and the window's resources, so they run
+            // on the UI thread too.
+            Utils.ExecuteUiActionSync(this.Dispatcher, () =>
             {
-                QueueNotify.NotificationType = NotifyControl.NotificationLevel.Success;
-                QueueNotify.Message = this.FindResource("LabelTurnActive").ToString();
-            }
-            else
-            {
-                QueueNotify.NotificationType = NotifyControl.NotificationLevel.Warning;
-                QueueNotify.Message = this.FindResource("LabelTurnQueued1").ToString() + " " + qPos + " " + this.FindResource("LabelTurnQueued2").ToString();
-            }
+                if (qPos == 0)
+                {
+                    QueueNotify.NotificationType = NotifyControl.NotificationLevel.Success;
+                    QueueNotify.Message = this.FindResource("LabelTurnActive").ToString();
+                }
+                else
+                {
+                    QueueNotify.NotificationType = NotifyControl.NotificationLevel.Warning;
+                    QueueNotify.Message = this.FindResource("LabelTurnQueued1").ToString() + " " + qPos + " " + this.FindResource("LabelTurnQueued2").ToString();
+                }
+            });
         }
 
         public void HideQueueNotification()

@@ -197,6 +197,7 @@ namespace Belvero.Windows
             // Each source is cancelled in its own try, so a throw from one does not stop the
             // others from being cancelled.
             NetScan.AbortScan();
+            NetScan.OnNewDeviceReceived -= DeviceScanner_OnNewDeviceReceived;
 
             try
             {
@@ -231,6 +232,9 @@ namespace Belvero.Windows
         private void BtnConnetti_Click(object sender, RoutedEventArgs e)
         {
             if (Connecting) return;
+            // The flag is set before the task starts, so a second click or a serial match
+            // arriving meanwhile finds it set.
+            Connecting = true;
             // Connect runs off the UI thread. Anything it does on the UI goes through
             // ExecuteUiActionSync.
             Task.Factory.StartNew(Connect);
@@ -238,7 +242,6 @@ namespace Belvero.Windows
 
         private void Connect()
         {
-            Connecting = true;
             _CtsConnecting = new CancellationTokenSource();
             // Only the first pass uses the saved credentials. Every later pass asks through
             // LoginWindow.
@@ -313,12 +316,6 @@ namespace Belvero.Windows
                         errorMessage = e.Message;
                     continue;
                 }
-                finally
-                {
-                    // This runs after every attempt, so Connecting is false between attempts as
-                    // well as after the loop.
-                    Connecting = false;
-                }
             } while (!success);
 
             Connecting = false;
@@ -347,6 +344,8 @@ namespace Belvero.Windows
                 // The registration binds to the scan thread, so cancelling _CtsScan aborts it.
                 using (_CtsScan.Token.Register(Thread.CurrentThread.Abort))
                 {
+                    // Removed first, so repeated scans keep one subscription.
+                    NetScan.OnNewDeviceReceived -= DeviceScanner_OnNewDeviceReceived;
                     NetScan.OnNewDeviceReceived += DeviceScanner_OnNewDeviceReceived;
                     NetScan.ScanDevices();
                 }

@@ -1,7 +1,8 @@
 // Stand-in for the update server, for tests and tries only. It answers Updater's
 // GET /ota/software/client.php over HTTPS on port 443: output=changelog with its release list as a
 // JSON array of {"v": <int>, "t": "<text>"}, output=update with a zip of the files in release/
-// beside this program, named in Content-Disposition. POST /sim/Releases replaces the release list.
+// beside this program, its name quoted in Content-Disposition. POST /sim/Releases replaces the
+// release list.
 // Arguments: cert.pem key.pem
 using System.IO.Compression;
 using System.Security.Cryptography.X509Certificates;
@@ -15,7 +16,7 @@ builder.Logging.ClearProviders();
 builder.WebHost.ConfigureKestrel(kestrel => kestrel.ListenAnyIP(443, listen => listen.UseHttps(certificate)));
 var app = builder.Build();
 
-app.MapGet("/ota/software/client.php", (string output) =>
+app.MapGet("/ota/software/client.php", (string output, HttpContext context) =>
 {
     lock (releases)
     {
@@ -24,7 +25,8 @@ app.MapGet("/ota/software/client.php", (string output) =>
         var zip = new MemoryStream();
         ZipFile.CreateFromDirectory(Path.Combine(AppContext.BaseDirectory, "release"), zip);
         int latest = releases.Max(x => (int)x!["v"]!);
-        return Results.File(zip.ToArray(), "application/zip", $"client-{latest}.zip");
+        context.Response.Headers.ContentDisposition = $"attachment; filename=\"client-{latest}.zip\"";
+        return Results.File(zip.ToArray(), "application/zip");
     }
 });
 

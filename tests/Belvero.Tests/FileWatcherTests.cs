@@ -118,6 +118,21 @@ namespace Belvero.Tests
         }
 
         [Fact]
+        public void AfterAPaymentEachRequestFileIsRemovedByItsOwnCall()
+        {
+            watcher.Start(folder);
+            watcher.Stop();
+            File.WriteAllText(folder + "subtotale.txt", "000001250");
+            File.WriteAllText(folder + "annulla.txt", string.Empty);
+
+            watcher.DeleteSubtotale();
+            Assert.False(File.Exists(folder + "subtotale.txt"));
+            Assert.True(File.Exists(folder + "annulla.txt"));
+            watcher.DeleteAnnulla();
+            Assert.False(File.Exists(folder + "annulla.txt"));
+        }
+
+        [Fact]
         public void AnnullaRaisesCancel()
         {
             watcher.Start(folder);
@@ -148,6 +163,13 @@ namespace Belvero.Tests
             Assert.Equal("channel1=50:12 channel2=100:3", group("coins"));
             Assert.Equal("channel1=500:4", group("notes"));
             Assert.Equal("channel1=2000:2 channel2=200:7", group("stacker"));
+
+            // The request is removed, so the checkout program can ask again.
+            Handled("checklevels.txt");
+            File.Delete(folder + "levels.xml");
+            Request("checklevels.txt", string.Empty);
+            WaitFor(() => File.Exists(folder + "levels.xml"));
+            Handled("checklevels.txt");
         }
 
         [Fact]

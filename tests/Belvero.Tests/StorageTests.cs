@@ -81,6 +81,12 @@ namespace Belvero.Tests
             Assert.Equal("operator", loaded.Username);
             Assert.Equal("secret-pw", loaded.Password);
             Assert.Equal("SN1", loaded.DeviceSerial);
+
+            // A file that cannot be read whole is not replaced.
+            string unreadable = new JArray(other, 5).ToString();
+            File.WriteAllText(UserSetting.FullFilename, unreadable);
+            new UserSetting { Username = "operator", Password = "secret-pw" }.SaveSettings();
+            Assert.Equal(unreadable, File.ReadAllText(UserSetting.FullFilename));
         }
 
         [Fact]
@@ -109,6 +115,19 @@ namespace Belvero.Tests
             for (int i = 0; i < 50 && !(File.Exists(path) && File.ReadAllText(path).Contains("[Info] " + message)); i++)
                 Thread.Sleep(100);
             Assert.Contains("[Info] " + message, File.ReadAllText(path));
+
+            // Entries logged from several threads at once are each written once.
+            Enumerable.Range(0, 4).AsParallel().WithDegreeOfParallelism(4).ForAll(thread =>
+            {
+                for (int n = 0; n < 250; n++, Thread.Sleep(1))
+                    LogService.WriteLog(LogService.Levels.Info, message + " " + thread + "." + n + ";");
+            });
+            Func<string[]> written = () => File.ReadAllLines(path).Where(x => x.Contains(message + " ")).Select(x => x.Substring(x.IndexOf(message))).ToArray();
+            for (int i = 0; i < 100 && written().Length < 1000; i++)
+                Thread.Sleep(100);
+            Thread.Sleep(500);
+            Assert.Equal(1000, written().Distinct().Count());
+            Assert.Equal(1000, written().Length);
         }
 
         [Fact]

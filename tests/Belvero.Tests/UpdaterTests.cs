@@ -1,6 +1,8 @@
 using Belvero.Source;
 using System;
 using System.Collections.Concurrent;
+using System.IO;
+using System.Threading;
 using Xunit;
 
 namespace Belvero.Tests
@@ -41,6 +43,29 @@ namespace Belvero.Tests
             finally
             {
                 updater.Deinitialize();
+            }
+        }
+
+        [Fact]
+        public void DownloadUnpacksTheUpdateUnderItsFileName()
+        {
+            var failed = new ManualResetEventSlim();
+            var updater = new Updater();
+            updater.UpdateFailed += () => failed.Set();
+            updater.Initialize();
+            try
+            {
+                Releases("[{\"v\":" + (App.Version + 1) + ",\"t\":\"Faster payments\"}]");
+                updater.DownloadAndInstallUpdate();
+                // The launcher's path, .\Tools\updater.exe, leads to it only on Windows from the
+                // program's folder, so here the download ends as failed once it is unpacked.
+                Assert.True(failed.Wait(TimeSpan.FromSeconds(15)));
+                Assert.True(File.Exists(Updater.UpdateFolderPath + "client-" + (App.Version + 1) + Path.DirectorySeparatorChar + "changes.txt"));
+            }
+            finally
+            {
+                updater.Deinitialize();
+                Updater.Clean();
             }
         }
     }
