@@ -111,9 +111,11 @@ namespace Belvero.Source
 
                                                 if (r.StartsWith("Solvano"))
                                                 {
-                                                    if (r.Split('#').Length > 4)
+                                                    if (r.Contains("#"))
                                                     {
                                                         string[] tmpQueryString = r.Split('#');
+                                                        // A reply short of the five fields is passed over, and the scan goes on.
+                                                        if (tmpQueryString.Length < 5) continue;
 
                                                         OnNewDeviceReceived?.Invoke(new Device
                                                         {
