@@ -659,7 +659,7 @@ namespace Belvero.Source
             {
                 if (!File.Exists($"{this.PathWatcherFolder}connected")) File.Create($"{this.PathWatcherFolder}connected").Close();
             }
-            catch (Exception ex) { }
+            catch (Exception) { }
         }
 
         public void DeleteConnected()
@@ -668,7 +668,7 @@ namespace Belvero.Source
             {
                 if (File.Exists($"{this.PathWatcherFolder}connected")) File.Delete($"{this.PathWatcherFolder}connected");
             }
-            catch (Exception ex) { }
+            catch (Exception) { }
         }
 
         public void CreateDisconnected()
@@ -677,7 +677,7 @@ namespace Belvero.Source
             {
                 if (!File.Exists($"{this.PathWatcherFolder}disconnected")) File.Create($"{this.PathWatcherFolder}disconnected").Close();
             }
-            catch (Exception ex) { }
+            catch (Exception) { }
         }
 
         public void DeleteDisconnected()
@@ -686,7 +686,7 @@ namespace Belvero.Source
             {
                 if (File.Exists($"{this.PathWatcherFolder}disconnected")) File.Delete($"{this.PathWatcherFolder}disconnected");
             }
-            catch (Exception ex) { }
+            catch (Exception) { }
         }
 
         public void InitializeFolder()
@@ -696,35 +696,35 @@ namespace Belvero.Source
             {
                 if (File.Exists($"{this.PathWatcherFolder}subtotale.txt")) File.Delete($"{this.PathWatcherFolder}subtotale.txt");
             }
-            catch (Exception ex) { }
+            catch (Exception) { }
 
             // Elimino il file annulla.txt
             try
             {
                 if (File.Exists($"{this.PathWatcherFolder}annulla.txt")) File.Delete($"{this.PathWatcherFolder}annulla.txt");
             }
-            catch (Exception ex) { }
+            catch (Exception) { }
 
             // Elimino il file checklevels.txt
             try
             {
                 if (File.Exists($"{this.PathWatcherFolder}checklevels.txt")) File.Delete($"{this.PathWatcherFolder}checklevels.txt");
             }
-            catch (Exception ex) { }
+            catch (Exception) { }
 
             // Elimino il file cmd
             try
             {
                 if (File.Exists($"{this.PathWatcherFolder}cmd")) File.Delete($"{this.PathWatcherFolder}cmd");
             }
-            catch (Exception ex) { }
+            catch (Exception) { }
 
             // Elimino il file disconnected
             try
             {
                 if (File.Exists($"{this.PathWatcherFolder}disconnected")) File.Delete($"{this.PathWatcherFolder}disconnected");
             }
-            catch (Exception ex) { }
+            catch (Exception) { }
         }
 
         public void WriteCmdResponse(int amount)

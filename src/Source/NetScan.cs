@@ -141,7 +141,7 @@ namespace Belvero.Source
                                 }
                             }
                         }
-                        catch (ThreadAbortException ex)
+                        catch (ThreadAbortException)
                         {
                             LogService.WriteLog(LogService.Levels.Info, "Netscan: interface " + networkInterface.Name + ", scan aborted");
                         }
@@ -175,7 +175,7 @@ namespace Belvero.Source
                     _CtsScan.Cancel();
                 }
             }
-            catch (Exception ex) {}
+            catch (Exception) {}
         }
     }
 }

@@ -149,7 +149,7 @@ namespace Belvero.Source
                         }
                     }
                 }
-                catch (ThreadAbortException ex)
+                catch (ThreadAbortException)
                 {
                     LogService.WriteLog(LogService.Levels.Info, "Updater: Scan aborted");
                 }
@@ -225,7 +225,7 @@ namespace Belvero.Source
                         }
                     }
                 }
-                catch (ThreadAbortException ex) {}
+                catch (ThreadAbortException) {}
                 catch (Exception ex)
                 {
                     LogService.WriteLog(LogService.Levels.Error, "Updater: Download and installation failed " + ex.Message);

@@ -303,7 +303,7 @@ namespace Belvero.Windows
                         success = true;
                     }
                 }
-                catch (ThreadAbortException e)
+                catch (ThreadAbortException)
                 {
                     continue;
                 }
