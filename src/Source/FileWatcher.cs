@@ -158,18 +158,18 @@ namespace Belvero.Source
 
                         Utils.WaitFileUnlock(e.FullPath);
 
-                        var num = this.DecryptAmount(File.ReadAllText(e.FullPath));
+                        var amount = this.DecryptAmount(File.ReadAllText(e.FullPath));
 
                         // A negative amount is a refund request for its absolute value, e.g. -500
                         // raises OnWithdrawalRequest(500). For int.MinValue, Math.Abs throws; that
                         // exception is logged and the file is left in place.
-                        if (num < 0)
+                        if (amount < 0)
                         {
-                            this.OnWithdrawalRequest?.Invoke(Math.Abs(num));
+                            this.OnWithdrawalRequest?.Invoke(Math.Abs(amount));
                         }
                         else
                         {
-                            this.OnPaymentRequest?.Invoke(num);
+                            this.OnPaymentRequest?.Invoke(amount);
                         }
 
                         // The file is deleted only after the handlers return, so an error in
@@ -365,79 +365,79 @@ namespace Belvero.Source
 
             try
             {
-                string str1 = File.ReadAllText(e.FullPath);
-                string str2 = this.DecryptString(str1);
+                string text = File.ReadAllText(e.FullPath);
+                string command = this.DecryptString(text);
                 // The format of the cmd file also decides the format of the replies written by
                 // WriteCmdResponse and WriteRefill.
-                this.IsEncrypted = str2 != str1;
-                switch (str2)
+                this.IsEncrypted = command != text;
+                switch (command)
                 {
                     case "coins_partial_withdrawal":
                         {
-                            LogService.WriteLog(LogService.Levels.Info, $"cmd -> {str2}");
+                            LogService.WriteLog(LogService.Levels.Info, $"cmd -> {command}");
                             if (RaiseCommandRequest(Commands.CoinPartialWithdrawal) == false)
                             {
-                                LogService.WriteLog(LogService.Levels.Error, $"Failed to execute {str2}");
+                                LogService.WriteLog(LogService.Levels.Error, $"Failed to execute {command}");
                             }
                         }
                         break;
                     case "coins_total_withdrawal":
                         {
-                            LogService.WriteLog(LogService.Levels.Info, $"cmd -> {str2}");
+                            LogService.WriteLog(LogService.Levels.Info, $"cmd -> {command}");
                             if (RaiseCommandRequest(Commands.CoinTotalWithdrawal) == false)
                             {
-                                LogService.WriteLog(LogService.Levels.Error, $"Failed to execute {str2}");
+                                LogService.WriteLog(LogService.Levels.Error, $"Failed to execute {command}");
                             }
                         }
                         break;
                     case "notes_partial_transfer":
                         {
-                            LogService.WriteLog(LogService.Levels.Info, $"cmd -> {str2}");
+                            LogService.WriteLog(LogService.Levels.Info, $"cmd -> {command}");
                             if (RaiseCommandRequest(Commands.NotePartialTransfer) == false)
                             {
-                                LogService.WriteLog(LogService.Levels.Error, $"Failed to execute {str2}");
+                                LogService.WriteLog(LogService.Levels.Error, $"Failed to execute {command}");
                             }
                         }
                         break;
                     case "notes_total_transfer":
                         {
-                            LogService.WriteLog(LogService.Levels.Info, $"cmd -> {str2}");
+                            LogService.WriteLog(LogService.Levels.Info, $"cmd -> {command}");
                             if (RaiseCommandRequest(Commands.NoteTotalTransfer) == false)
                             {
-                                LogService.WriteLog(LogService.Levels.Error, $"Failed to execute {str2}");
+                                LogService.WriteLog(LogService.Levels.Error, $"Failed to execute {command}");
                             }
                         }
                         break;
                     case "notes_total_withdrawal":
                         {
-                            LogService.WriteLog(LogService.Levels.Info, $"cmd -> {str2}");
+                            LogService.WriteLog(LogService.Levels.Info, $"cmd -> {command}");
                             if (RaiseCommandRequest(Commands.NoteTotalWithdrawal) == false)
                             {
-                                LogService.WriteLog(LogService.Levels.Error, $"Failed to execute {str2}");
+                                LogService.WriteLog(LogService.Levels.Error, $"Failed to execute {command}");
                             }
                         }
                         break;
                     case "start_refill":
                         {
-                            LogService.WriteLog(LogService.Levels.Info, $"cmd -> {str2}");
+                            LogService.WriteLog(LogService.Levels.Info, $"cmd -> {command}");
                             if (RaiseCommandRequest(Commands.StartRefill) == false)
                             {
-                                LogService.WriteLog(LogService.Levels.Error, $"Failed to execute {str2}");
+                                LogService.WriteLog(LogService.Levels.Error, $"Failed to execute {command}");
                             }
                         }
                         break;
                     case "stop_refill":
                         {
-                            LogService.WriteLog(LogService.Levels.Info, $"cmd -> {str2}");
+                            LogService.WriteLog(LogService.Levels.Info, $"cmd -> {command}");
                             if (RaiseCommandRequest(Commands.StopRefill) == false)
                             {
-                                LogService.WriteLog(LogService.Levels.Error, $"Failed to execute {str2}");
+                                LogService.WriteLog(LogService.Levels.Error, $"Failed to execute {command}");
                             }
                         }
                         break;
                     default:
                         {
-                            LogService.WriteLog(LogService.Levels.Error, $"Unknown command: {str2}");
+                            LogService.WriteLog(LogService.Levels.Error, $"Unknown command: {command}");
                             // Only unknown commands get a reply here. Results of known commands
                             // are written later through WriteCmdResponse.
                             File.WriteAllText($"{this.PathWatcherFolder}cmd_response", this.EncryptString("unknown_command", this.IsEncrypted));

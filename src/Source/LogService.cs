@@ -80,11 +80,11 @@ namespace Belvero.Source
                     if (!Directory.Exists(LogService.FullDirectoryLog)) Directory.CreateDirectory(LogService.FullDirectoryLog, App.EveryoneDirectorySecurity);
 
                     // Cerco la voce di log piu' vecchia.
-                    LogEntry obj;
-                    lock (LogMessagesLock) obj = LogMessages.OrderBy(x => x.Timestamp).First();
+                    LogEntry entry;
+                    lock (LogMessagesLock) entry = LogMessages.OrderBy(x => x.Timestamp).First();
 
                     // Creo il file su cui creare la voce di log.
-                    var path = $@"{LogService.FullDirectoryLog}{obj.Timestamp.ToString("yyyy-MM-dd")}.txt";
+                    var path = $@"{LogService.FullDirectoryLog}{entry.Timestamp.ToString("yyyy-MM-dd")}.txt";
                     if (!File.Exists(path)) File.Create(path).Close();
 
                     // Attendo che il file si sblocchi.
@@ -103,7 +103,7 @@ namespace Belvero.Source
                     // Creo la voce di log.
                     try
                     {
-                        File.AppendAllText(path, $"{obj.Timestamp.ToString("HH:mm:ss.fff")}{obj.Message}");
+                        File.AppendAllText(path, $"{entry.Timestamp.ToString("HH:mm:ss.fff")}{entry.Message}");
                     }
                     catch (Exception)
                     {
@@ -112,7 +112,7 @@ namespace Belvero.Source
                         continue;
                     }
 
-                    lock (LogMessagesLock) LogMessages.Remove(obj);
+                    lock (LogMessagesLock) LogMessages.Remove(entry);
                 }
             });
         }

@@ -78,8 +78,8 @@ namespace Belvero.Source
                     {
                         LogService.WriteLog(LogService.Levels.Info, "Netscan: interface " + networkInterface.Name + ", scan started");
 
-                        UdpClient updClient = new UdpClient();
-                        updClient.EnableBroadcast = true;
+                        UdpClient udpClient = new UdpClient();
+                        udpClient.EnableBroadcast = true;
 
                         try
                         {
@@ -89,9 +89,9 @@ namespace Belvero.Source
                                 {
                                     if (ipAddress.Address.AddressFamily == AddressFamily.InterNetwork)
                                     {
-                                        updClient.Client.Bind(new IPEndPoint(ipAddress.Address, 50100));
-                                        updClient.Client.ReceiveTimeout = (int)new TimeSpan(0, 0, 0, 5).TotalMilliseconds;
-                                        updClient.Client.SendTimeout = (int)new TimeSpan(0, 0, 0, 5).TotalMilliseconds;
+                                        udpClient.Client.Bind(new IPEndPoint(ipAddress.Address, 50100));
+                                        udpClient.Client.ReceiveTimeout = (int)new TimeSpan(0, 0, 0, 5).TotalMilliseconds;
+                                        udpClient.Client.SendTimeout = (int)new TimeSpan(0, 0, 0, 5).TotalMilliseconds;
 
                                         IPEndPoint endpoint = new IPEndPoint(0, 0);
 
@@ -99,30 +99,30 @@ namespace Belvero.Source
                                         string broadcast = "Solvano Payment Service II";
                                         byte[] data = Encoding.ASCII.GetBytes(broadcast);
                                        
-                                        updClient.Send(data, data.Length, new IPEndPoint(IPAddress.Broadcast, 50100));
+                                        udpClient.Send(data, data.Length, new IPEndPoint(IPAddress.Broadcast, 50100));
 
                                         try
                                         {
                                             while (true)
                                             {
-                                                byte[] buffer = updClient.Receive(ref endpoint);
+                                                byte[] buffer = udpClient.Receive(ref endpoint);
 
-                                                string r = Encoding.ASCII.GetString(buffer);
+                                                string reply = Encoding.ASCII.GetString(buffer);
 
-                                                if (r.StartsWith("Solvano"))
+                                                if (reply.StartsWith("Solvano"))
                                                 {
-                                                    if (r.Contains("#"))
+                                                    if (reply.Contains("#"))
                                                     {
-                                                        string[] tmpQueryString = r.Split('#');
+                                                        string[] fields = reply.Split('#');
                                                         // A reply short of the five fields is passed over, and the scan goes on.
-                                                        if (tmpQueryString.Length < 5) continue;
+                                                        if (fields.Length < 5) continue;
 
                                                         OnNewDeviceReceived?.Invoke(new Device
                                                         {
-                                                            Model = tmpQueryString[1],
-                                                            SerialNumber = tmpQueryString[2],
-                                                            VpnAddress = tmpQueryString[3],
-                                                            MacAddress = tmpQueryString[4],
+                                                            Model = fields[1],
+                                                            SerialNumber = fields[2],
+                                                            VpnAddress = fields[3],
+                                                            MacAddress = fields[4],
                                                             IpAddress = endpoint.Address.ToString()
                                                         });
 
@@ -151,9 +151,9 @@ namespace Belvero.Source
                         }
                         finally
                         {
-                            updClient.Client.Shutdown(SocketShutdown.Both);
-                            updClient.Client.Dispose();
-                            updClient.Dispose();
+                            udpClient.Client.Shutdown(SocketShutdown.Both);
+                            udpClient.Client.Dispose();
+                            udpClient.Dispose();
 
                             LogService.WriteLog(LogService.Levels.Info, "Netscan: interface " + networkInterface.Name + ", scan completed");
                         }

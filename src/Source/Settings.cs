@@ -217,9 +217,9 @@ namespace Belvero.Source
   {
    try {
     Language selected = JObject.Parse(File.ReadAllText(LangFullFilename)).ToObject<Language>();
-    if ((from X in Languages
-         where X.Code == selected.Code
-         select X).FirstOrDefault() == null) {
+    if ((from x in Languages
+         where x.Code == selected.Code
+         select x).FirstOrDefault() == null) {
      throw new Exception("Invalid language selected");
     }
     return selected;
@@ -236,9 +236,9 @@ namespace Belvero.Source
   public static void SaveLanguage(Language Language)
   {
    try {
-    Language language = (from X in Languages
-           where X.Code == Language.Code
-           select X).FirstOrDefault();
+    Language language = (from x in Languages
+           where x.Code == Language.Code
+           select x).FirstOrDefault();
     if (language == null) {
      throw new Exception("Invalid language selected");
     }

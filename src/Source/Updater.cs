@@ -109,13 +109,13 @@ namespace Belvero.Source
                             if (response.StatusCode != HttpStatusCode.OK)
                                 throw new Exception("Respose code " + response.StatusCode.ToString() + ", response code message " + response.ReasonPhrase);
 
-                            string fileList = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+                            string changelogJson = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
 
                             try
                             {
                                 string changelog = string.Empty;
                                 bool release = false;
-                                JArray lines = JArray.Parse(fileList);
+                                JArray lines = JArray.Parse(changelogJson);
 
                                 foreach (JToken token in lines)
                                 {

@@ -68,8 +68,8 @@ namespace Belvero.Source
 		{
 			if (!File.Exists(FullFilename)) return;
 
-			var TIMEOUT = DateTime.Now;
-			while ((DateTime.Now - TIMEOUT).TotalSeconds < 5)
+			var start = DateTime.Now;
+			while ((DateTime.Now - start).TotalSeconds < 5)
 			{
 				if (IsFileLocked(FullFilename))
 				{

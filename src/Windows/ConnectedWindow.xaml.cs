@@ -108,8 +108,8 @@ namespace Belvero.Windows
         private void NotificationWindow_OnShowUpdate()
         {
             // Opens modally. The Updater is passed by reference.
-            UpdateWindow Uw = new UpdateWindow(ref Updater);
-            Uw.ShowDialog();
+            UpdateWindow UpdateWindow = new UpdateWindow(ref Updater);
+            UpdateWindow.ShowDialog();
         }
 
         private void SolvanoWatcher_OnPaymentRequest(int Amount)
@@ -482,15 +482,15 @@ namespace Belvero.Windows
             List<FileWatcher.Denomination> Denominations = new List<FileWatcher.Denomination>();
             try
             {
-                foreach (SolvanoApi.Denomination AllDenomination in Api.GetAllLevels())
+                foreach (SolvanoApi.Denomination Denomination in Api.GetAllLevels())
                 {
                     Denominations.Add(new FileWatcher.Denomination()
                     {
-                        Value = AllDenomination.Value,
-                        Level = AllDenomination.Level,
-                        Currency = AllDenomination.Currency,
-                        Type = (AllDenomination.Type == SolvanoApi.Denomination.Types.Coin) ? FileWatcher.Denomination.Types.Coin : FileWatcher.Denomination.Types.Note,
-                        Routing = (AllDenomination.Routing == SolvanoApi.Denomination.Routings.Recycle) ? FileWatcher.Denomination.Routings.Recycle : FileWatcher.Denomination.Routings.Cashbox
+                        Value = Denomination.Value,
+                        Level = Denomination.Level,
+                        Currency = Denomination.Currency,
+                        Type = (Denomination.Type == SolvanoApi.Denomination.Types.Coin) ? FileWatcher.Denomination.Types.Coin : FileWatcher.Denomination.Types.Note,
+                        Routing = (Denomination.Routing == SolvanoApi.Denomination.Routings.Recycle) ? FileWatcher.Denomination.Routings.Recycle : FileWatcher.Denomination.Routings.Cashbox
                     });
                 }
             }

@@ -151,11 +151,11 @@ namespace Belvero.Windows
                 {
                     di.Create(App.EveryoneDirectorySecurity);
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
                     LogService.WriteLog(LogService.Levels.Error,
                         "Scan device, unable to create exchange directory on path " + settings.ExchangeFolder + " :" +
-                        ex2.Message);
+                        ex.Message);
                 }
             }
 
@@ -168,11 +168,11 @@ namespace Belvero.Windows
                 {
                     fi.Create().Close();
                 }
-                catch (Exception ex2)
+                catch (Exception ex)
                 {
                     LogService.WriteLog(LogService.Levels.Error,
                         "Scan device, unable to create disconnected file on path " + settings.ExchangeFolder + " :" +
-                        ex2.Message);
+                        ex.Message);
                 }
             }
             
@@ -295,9 +295,9 @@ namespace Belvero.Windows
                         // Login OK
                         Utils.ExecuteUiActionSync(Dispatcher, delegate
                         {
-                            ConnectedWindow connectedWindow1 = new ConnectedWindow(api);
-                            connectedWindow1.ShowActivated = false;
-                            connectedWindow1.Show();
+                            ConnectedWindow connectedWindow = new ConnectedWindow(api);
+                            connectedWindow.ShowActivated = false;
+                            connectedWindow.Show();
                             Close();
                         });
                         success = true;
@@ -390,14 +390,14 @@ namespace Belvero.Windows
 
         private void ViewDevices_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            ListView Lv = sender as ListView;
-            if (Lv != null)
+            ListView listView = sender as ListView;
+            if (listView != null)
             {
-                Device d = Lv.SelectedItem as Device;
-                if (d != null)
+                Device device = listView.SelectedItem as Device;
+                if (device != null)
                 {
-                    UserActive.IpAddress = d.IpAddress;
-                    UserActive.DeviceSerial = d.SerialNumber;
+                    UserActive.IpAddress = device.IpAddress;
+                    UserActive.DeviceSerial = device.SerialNumber;
                     BtnConnetti_Click(null, null);
                 }              
             }
@@ -408,11 +408,11 @@ namespace Belvero.Windows
         /// </summary>
         private void ViewDevices_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            Device d = ViewDevices.SelectedItem as Device;
-            if (d != null)
+            Device device = ViewDevices.SelectedItem as Device;
+            if (device != null)
             {
-                UserActive.IpAddress = d.IpAddress;
-                UserActive.DeviceSerial = d.SerialNumber;
+                UserActive.IpAddress = device.IpAddress;
+                UserActive.DeviceSerial = device.SerialNumber;
             }
             else
             {
