@@ -226,7 +226,7 @@ namespace Belvero.Source
             return str.Insert(str.Length - 2, ",");
         }
 
-        public static string GetCurrencyCode(string currency)
+        public static string GetCurrencySymbol(string currency)
         {
             switch (currency)
             {

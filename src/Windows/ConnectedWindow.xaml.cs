@@ -83,10 +83,10 @@ namespace Belvero.Windows
                         switch (Denomination.Type)
                         {
                             case SolvanoApi.Denomination.Types.Coin:
-                                Coins += Utils.GetCurrencyCode(Denomination.Currency) + Utils.FormatAmout(Denomination.Value) + " ";
+                                Coins += Utils.GetCurrencySymbol(Denomination.Currency) + Utils.FormatAmout(Denomination.Value) + " ";
                                 break;
                             case SolvanoApi.Denomination.Types.Note:
-                                Notes += Utils.GetCurrencyCode(Denomination.Currency) + Utils.FormatAmout(Denomination.Value) + " ";
+                                Notes += Utils.GetCurrencySymbol(Denomination.Currency) + Utils.FormatAmout(Denomination.Value) + " ";
                                 break;
                         }
                     }

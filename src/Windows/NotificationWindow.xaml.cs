@@ -134,7 +134,7 @@ namespace Belvero.Windows
                 NotifyControl NotDispensedNotification = new NotifyControl()
                 {
                     NotificationType = NotifyControl.NotificationLevel.Error,
-                    Message = this.FindResource("LabelNotDispensed").ToString() + " " + Utils.GetCurrencyCode(currency) + Utils.FormatAmout(amount)
+                    Message = this.FindResource("LabelNotDispensed").ToString() + " " + Utils.GetCurrencySymbol(currency) + Utils.FormatAmout(amount)
                 };
                 NotDispensedNotification.OnExitTriggered += NotDispensedNotification_OnExitTriggered;
                 // Each call adds a separate entry, so several unpaid amounts stack up until each

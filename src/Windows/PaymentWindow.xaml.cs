@@ -21,9 +21,9 @@ namespace Belvero.Windows
         /// are labelled with the currency of the transaction passed to ShowPayment or
         /// ShowWithdrawal.
         /// </summary>
-        private string FormatAmountWithCountryCode(int amount)
+        private string FormatAmountWithCurrencySymbol(int amount)
         {
-            return Utils.GetCurrencyCode(LoadedTransaction.Currency) + Utils.FormatAmout(amount);
+            return Utils.GetCurrencySymbol(LoadedTransaction.Currency) + Utils.FormatAmout(amount);
         }
 
         public PaymentWindow()
@@ -106,8 +106,8 @@ namespace Belvero.Windows
                                     GridInsert.Visibility = Visibility.Hidden;
                                     // Change due is the overpayment, e.g. requested 1500 and
                                     // inserted 2000 shows 500.
-                                    TblkToDispense.Text = FormatAmountWithCountryCode(transaction.Inserted - transaction.Requested);
-                                    TblkDispensed.Text = FormatAmountWithCountryCode(transaction.Dispensed);
+                                    TblkToDispense.Text = FormatAmountWithCurrencySymbol(transaction.Inserted - transaction.Requested);
+                                    TblkDispensed.Text = FormatAmountWithCurrencySymbol(transaction.Dispensed);
                                 }));
                             }
                             else
@@ -118,14 +118,14 @@ namespace Belvero.Windows
                                 {
                                     Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
                                     {
-                                        TblkToDispense.Text = FormatAmountWithCountryCode(transaction.Inserted - transaction.Requested);
+                                        TblkToDispense.Text = FormatAmountWithCurrencySymbol(transaction.Inserted - transaction.Requested);
                                     }));
                                 }
                                 if ((transaction.Dispensed != LastTransaction.Dispensed) | forced)
                                 {
                                     Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
                                     {
-                                        TblkDispensed.Text = FormatAmountWithCountryCode(transaction.Dispensed);
+                                        TblkDispensed.Text = FormatAmountWithCurrencySymbol(transaction.Dispensed);
                                     }));
                                 }
                             }
@@ -136,14 +136,14 @@ namespace Belvero.Windows
                             {
                                 Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
                                 {
-                                    TblkRequested.Text = FormatAmountWithCountryCode(transaction.Requested);
+                                    TblkRequested.Text = FormatAmountWithCurrencySymbol(transaction.Requested);
                                 }));
                             }
                             if ((LastTransaction.Inserted != transaction.Inserted) | forced)
                             {
                                 Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
                                 {
-                                    TblkIn.Text = FormatAmountWithCountryCode(transaction.Inserted);
+                                    TblkIn.Text = FormatAmountWithCurrencySymbol(transaction.Inserted);
                                 }));
                             }
                         }
@@ -159,8 +159,8 @@ namespace Belvero.Windows
                             {
                                 GridDispense.Visibility = Visibility.Visible;
                                 GridInsert.Visibility = Visibility.Hidden;
-                                TblkToDispense.Text = FormatAmountWithCountryCode(transaction.Inserted);
-                                TblkDispensed.Text = FormatAmountWithCountryCode(transaction.Dispensed);
+                                TblkToDispense.Text = FormatAmountWithCurrencySymbol(transaction.Inserted);
+                                TblkDispensed.Text = FormatAmountWithCurrencySymbol(transaction.Dispensed);
                             }));
                         }
                         // These checks also run right after the switch above, so the same values
@@ -169,14 +169,14 @@ namespace Belvero.Windows
                         {
                             Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
                             {
-                                TblkToDispense.Text = FormatAmountWithCountryCode(transaction.Inserted);
+                                TblkToDispense.Text = FormatAmountWithCurrencySymbol(transaction.Inserted);
                             }));
                         }
                         if ((transaction.Dispensed != LastTransaction.Dispensed) | forced)
                         {
                             Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
                             {
-                                TblkDispensed.Text = FormatAmountWithCountryCode(transaction.Dispensed);
+                                TblkDispensed.Text = FormatAmountWithCurrencySymbol(transaction.Dispensed);
                             }));
                         }
                     }
@@ -192,8 +192,8 @@ namespace Belvero.Windows
                         {
                             GridDispense.Visibility = Visibility.Visible;
                             GridInsert.Visibility = Visibility.Hidden;
-                            TblkToDispense.Text = FormatAmountWithCountryCode(transaction.Requested);
-                            TblkDispensed.Text = FormatAmountWithCountryCode(transaction.Dispensed);
+                            TblkToDispense.Text = FormatAmountWithCurrencySymbol(transaction.Requested);
+                            TblkDispensed.Text = FormatAmountWithCurrencySymbol(transaction.Dispensed);
                         }));
                     }
                     else
@@ -202,14 +202,14 @@ namespace Belvero.Windows
                         {
                             Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
                             {
-                                TblkToDispense.Text = FormatAmountWithCountryCode(transaction.Requested);
+                                TblkToDispense.Text = FormatAmountWithCurrencySymbol(transaction.Requested);
                             }));
                         }
                         if ((transaction.Dispensed != LastTransaction.Dispensed) | forced)
                         {
                             Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
                             {
-                                TblkDispensed.Text = FormatAmountWithCountryCode(transaction.Dispensed);
+                                TblkDispensed.Text = FormatAmountWithCurrencySymbol(transaction.Dispensed);
                             }));
                         }
                     }
