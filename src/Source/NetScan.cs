@@ -52,7 +52,7 @@ namespace Belvero.Source
 
             while (((DateTime.Now - startTime).TotalSeconds < 5) && _Tasks.Where(x => !x.IsCompleted).Count() > 0)
             {
-                System.Threading.Thread.Sleep(TimeSpan.FromMilliseconds(100));
+                Thread.Sleep(TimeSpan.FromMilliseconds(100));
             }
         }
 
@@ -83,7 +83,7 @@ namespace Belvero.Source
 
                         try
                         {
-                            using (CancellationTokenRegistration ctr = _CtsScan.Token.Register(System.Threading.Thread.CurrentThread.Abort))
+                            using (CancellationTokenRegistration ctr = _CtsScan.Token.Register(Thread.CurrentThread.Abort))
                             {
                                 foreach (UnicastIPAddressInformation ipAddress in networkInterface.GetIPProperties().UnicastAddresses)
                                 {

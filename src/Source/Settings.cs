@@ -41,7 +41,7 @@ namespace Belvero.Source
     string text = Utils.FixFolderPath(value);
     if (text != _ExchangeFolder) {
      _ExchangeFolder = text;
-     NotifyChanges("ExchangeFolder");
+     NotifyChanges();
     }
    }
   }
@@ -56,7 +56,7 @@ namespace Belvero.Source
    {
     if (value != _EnableQueueService) {
      _EnableQueueService = value;
-     NotifyChanges("EnableQueueService");
+     NotifyChanges();
     }
    }
   }
@@ -71,7 +71,7 @@ namespace Belvero.Source
    {
     if (value != _ShowPaymentWindow) {
      _ShowPaymentWindow = value;
-     NotifyChanges("ShowPaymentWindow");
+     NotifyChanges();
     }
    }
   }
@@ -86,7 +86,7 @@ namespace Belvero.Source
    {
     if (value != _EnableNotificationCenter) {
      _EnableNotificationCenter = value;
-     NotifyChanges("EnableNotificationCenter");
+     NotifyChanges();
     }
    }
   }
@@ -101,7 +101,7 @@ namespace Belvero.Source
    {
     if (value != _ShowQueueStatus) {
      _ShowQueueStatus = value;
-     NotifyChanges("ShowQueueStatus");
+     NotifyChanges();
     }
    }
   }
@@ -116,7 +116,7 @@ namespace Belvero.Source
    {
     if (value != _ConfirmClosing) {
      _ConfirmClosing = value;
-     NotifyChanges("ConfirmClosing");
+     NotifyChanges();
     }
    }
   }
@@ -131,7 +131,7 @@ namespace Belvero.Source
    {
     if (value != _KeyboardEnabled) {
      _KeyboardEnabled = value;
-     NotifyChanges("KeyboardEnabled");
+     NotifyChanges();
     }
    }
   }
@@ -207,7 +207,7 @@ namespace Belvero.Source
     Code = "fr",
     Name = "Français"
    }
-  }.OrderBy((Language x) => x.Name).ToList();
+  }.OrderBy(x => x.Name).ToList();
 
   /// <summary>
   /// A missing or unreadable file, or a code not in Languages, gives an empty Language whose

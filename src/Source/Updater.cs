@@ -87,13 +87,13 @@ namespace Belvero.Source
 
         public void ScanUpdate()
         {
-            Task ts = Task.Factory.StartNew(() =>
+            Task.Factory.StartNew(() =>
             {
                 Changelog = string.Empty;
 
                 try
                 {
-                    using (CancellationTokenRegistration ctr = _CancellationToken.Token.Register(System.Threading.Thread.CurrentThread.Abort))
+                    using (CancellationTokenRegistration ctr = _CancellationToken.Token.Register(Thread.CurrentThread.Abort))
                     {
                         Thread.Sleep(TimeSpan.FromSeconds(1));
 
@@ -163,14 +163,14 @@ namespace Belvero.Source
 
         public void DownloadAndInstallUpdate()
         {
-            Task ts = Task.Factory.StartNew(() =>
+            Task.Factory.StartNew(() =>
             {
                 try
                 {
                     if (!Directory.Exists(UpdateFolderPath))
                         Directory.CreateDirectory(UpdateFolderPath);
 
-                    using (CancellationTokenRegistration ctr = _CancellationToken.Token.Register(System.Threading.Thread.CurrentThread.Abort))
+                    using (CancellationTokenRegistration ctr = _CancellationToken.Token.Register(Thread.CurrentThread.Abort))
                     {
                         string url = ApiUrl + "?version=" + App.Version.ToString() + "&platform=" + Platform + "&language=" + App.Language + "&output=update";
 

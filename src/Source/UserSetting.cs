@@ -43,7 +43,7 @@ namespace Belvero.Source
    set
    {
     _OsUsername = value;
-    NotifyChanges("OsUsername");
+    NotifyChanges();
    }
   }
 
@@ -61,7 +61,7 @@ namespace Belvero.Source
    set
    {
     _Username = value;
-    NotifyChanges("Username");
+    NotifyChanges();
     // Bindings to the encrypted form depend on this value, so they are refreshed too.
     NotifyChanges("EncryptedUsername");
    }
@@ -77,7 +77,7 @@ namespace Belvero.Source
    set
    {
     _Password = value;
-    NotifyChanges("Password");
+    NotifyChanges();
     NotifyChanges("EncryptedPassword");
    }
   }
@@ -119,7 +119,7 @@ namespace Belvero.Source
    set
    {
     _DeviceSerial = value;
-    NotifyChanges("DeviceSerial");
+    NotifyChanges();
    }
   }
 
@@ -133,7 +133,7 @@ namespace Belvero.Source
    set
    {
     _IpAddress = value;
-    NotifyChanges("IpAddress");
+    NotifyChanges();
    }
   }
 

@@ -51,7 +51,7 @@ namespace Belvero.Source
 
 		public static string RemoveFolderEndSeparator(this string name)
 		{
-			while (name.EndsWith(Path.DirectorySeparatorChar.ToString() ?? ""))
+			while (name.EndsWith(Path.DirectorySeparatorChar.ToString()))
 				name = name.Remove(name.Length - 1, 1);
 			return name;
 		}

@@ -35,10 +35,10 @@ namespace Belvero.Windows
                 // The field is stored first, then the text is updated through the Dispatcher. The
                 // payment and withdrawal handlers run on worker threads.
                 _TotalPayment = value;
-                Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate 
+                Utils.ExecuteUiActionSync(Dispatcher, delegate 
                 {
                     TboxTotalIn.Text = Utils.FormatAmout(value);
-                }));
+                });
             }
         }
 
@@ -51,10 +51,10 @@ namespace Belvero.Windows
             set
             {
                 _TotalOut = value;
-                Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
+                Utils.ExecuteUiActionSync(Dispatcher, delegate
                 {
                     TboxTotalOut.Text = Utils.FormatAmout(value);
-                }));
+                });
             }
         }
 
@@ -64,7 +64,7 @@ namespace Belvero.Windows
                 return;
             // Reading the levels goes through the machine API, so it runs off the calling thread.
             // Errors are only logged.
-            Task.Factory.StartNew(new Action(delegate ()
+            Task.Factory.StartNew(delegate
             {
                 try
                 {
@@ -102,7 +102,7 @@ namespace Belvero.Windows
                 {
                     LogService.WriteLog(LogService.Levels.Error, ex.ToString());
                 }
-            }));
+            });
         }
 
         private void NotificationWindow_OnShowUpdate()
@@ -149,11 +149,11 @@ namespace Belvero.Windows
 
                 if (Settings.ShowPaymentWindow)
                 {
-                    Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
+                    Utils.ExecuteUiActionSync(Dispatcher, delegate
                     {
                         PaymentWindow = new PaymentWindow();
                         PaymentWindow.ShowPayment(Transaction);
-                    }));
+                    });
                 }
 
                 int Failure = 0;
@@ -325,10 +325,10 @@ namespace Belvero.Windows
             // Cleanup runs whether the payment finished or failed.
             if (PaymentWindow != null)
             {
-                Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
+                Utils.ExecuteUiActionSync(Dispatcher, delegate
                 {
                     PaymentWindow.Close();
-                }));
+                });
                 PaymentWindow = null;
             }
 
@@ -339,10 +339,10 @@ namespace Belvero.Windows
             SolvanoWatcher.DeleteAnnulla();
 
             if (Settings.KeyboardEnabled)
-                Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
+                Utils.ExecuteUiActionSync(Dispatcher, delegate
                 {
                     KeyboardWindow.Show();
-                }));
+                });
 
             // The low-stock check runs after every payment, on its own task.
             SendLevelsNotifications();
@@ -378,11 +378,11 @@ namespace Belvero.Windows
 
                 if (Settings.ShowPaymentWindow)
                 {
-                    Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
+                    Utils.ExecuteUiActionSync(Dispatcher, delegate
                     {
                         PaymentWindow = new PaymentWindow();
                         PaymentWindow.ShowWithdrawal(Transaction);
-                    }));
+                    });
                 }
 
                 int Failure = 0;
@@ -442,10 +442,10 @@ namespace Belvero.Windows
 
             if (PaymentWindow != null)
             {
-                Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
+                Utils.ExecuteUiActionSync(Dispatcher, delegate
                 {
                     PaymentWindow.Close();
-                }));
+                });
                 PaymentWindow = null;
             }
 
@@ -453,10 +453,10 @@ namespace Belvero.Windows
             SolvanoWatcher.DeleteAnnulla();
 
             if (Settings.KeyboardEnabled)
-                Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
+                Utils.ExecuteUiActionSync(Dispatcher, delegate
                 {
                     KeyboardWindow.Show();
-                }));
+                });
 
             SendLevelsNotifications();
         }
@@ -513,7 +513,7 @@ namespace Belvero.Windows
                 {
                     case FileWatcher.Commands.CoinPartialWithdrawal:
                         Api.StartFloatCoins();
-                        Task.Factory.StartNew(new Action(delegate
+                        Task.Factory.StartNew(delegate
                         {
                             try
                             {
@@ -545,11 +545,11 @@ namespace Belvero.Windows
                                 LogService.WriteLog(LogService.Levels.Error, ex.ToString());
                                 SolvanoWatcher.WriteCmdResponse(0);
                             }
-                        }));
+                        });
                         break;
                     case FileWatcher.Commands.CoinTotalWithdrawal:
                         Api.StartEmptyCoins();
-                        Task.Factory.StartNew(new Action(delegate
+                        Task.Factory.StartNew(delegate
                         {
                             try
                             {
@@ -577,11 +577,11 @@ namespace Belvero.Windows
                                 LogService.WriteLog(LogService.Levels.Error, ex.ToString());
                                 SolvanoWatcher.WriteCmdResponse(0);
                             }
-                        }));
+                        });
                         break;
                     case FileWatcher.Commands.NotePartialTransfer:
                         Api.StartFloatNotes();
-                        Task.Factory.StartNew(new Action(delegate
+                        Task.Factory.StartNew(delegate
                         {
                             try
                             {
@@ -609,11 +609,11 @@ namespace Belvero.Windows
                                 LogService.WriteLog(LogService.Levels.Error, ex.ToString());
                                 SolvanoWatcher.WriteCmdResponse(0);
                             }
-                        }));
+                        });
                         break;
                     case FileWatcher.Commands.NoteTotalTransfer:
                         Api.StartEmptyNotes();
-                        Task.Factory.StartNew(new Action(delegate
+                        Task.Factory.StartNew(delegate
                         {
                             try
                             {
@@ -641,11 +641,11 @@ namespace Belvero.Windows
                                 LogService.WriteLog(LogService.Levels.Error, ex.ToString());
                                 SolvanoWatcher.WriteCmdResponse(0);
                             }
-                        }));
+                        });
                         break;
                     case FileWatcher.Commands.NoteTotalWithdrawal:
                         Api.StartEmptyCashboxNotes();
-                        Task.Factory.StartNew(new Action(delegate
+                        Task.Factory.StartNew(delegate
                         {
                             try
                             {
@@ -676,11 +676,11 @@ namespace Belvero.Windows
                                 LogService.WriteLog(LogService.Levels.Error, ex.ToString());
                                 SolvanoWatcher.WriteCmdResponse(0);
                             }
-                        }));
+                        });
                         break;
                     case FileWatcher.Commands.StartRefill:
                         Api.StartRefill();
-                        Task.Factory.StartNew(new Action(delegate 
+                        Task.Factory.StartNew(delegate 
                         {
                             try
                             {
@@ -721,7 +721,7 @@ namespace Belvero.Windows
                                 // final refill file.
                                 SolvanoWatcher.WriteCmdResponse(0);
                             }
-                        }));
+                        });
                         break;
                     case FileWatcher.Commands.StopRefill:
                         // Only the machine is told to stop. The StartRefill task sees the
@@ -752,10 +752,10 @@ namespace Belvero.Windows
         private void Updater_UpdateFailed()
         {
             // The message box is shown through the window's Dispatcher.
-            Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate 
+            Utils.ExecuteUiActionSync(Dispatcher, delegate 
             {
                 MessageBox.Show(Utils.GetMessage("LabelUpdateFailed"), "Solvano");
-            }));
+            });
         }
 
         private void KeyboardWindow_OnPaymentRequest(int Amount)
@@ -769,17 +769,17 @@ namespace Belvero.Windows
             // thread pool, because the handlers block with their poll loops.
             if (Amount < 0)
             {
-                Task.Run(new Action(delegate ()
+                Task.Run(delegate
                 {
                     SolvanoWatcher_OnWithdrawalRequest(Math.Abs(Amount));
-                }));
+                });
             }
             else
             {
-                Task.Run(new Action(delegate ()
+                Task.Run(delegate
                 {
                     SolvanoWatcher_OnPaymentRequest(Amount);
-                }));
+                });
             }
         }
 

@@ -61,7 +61,7 @@ namespace Belvero.Windows
         /// <summary>
         /// A billentyűzetben használt mentések és beállítások. Ezt köldük be a MainWindow felé hogy azt tölthesse ki.
         /// </summary>
-        public Source.KeyboardParams Params { get; private set; }
+        public KeyboardParams Params { get; private set; }
 
         /// <summary>
         /// Kell e bezárni a billentyűzetet az alkalmazás bezáródásakor?
@@ -75,7 +75,7 @@ namespace Belvero.Windows
         {
             // Params is assigned before DataContext, so the FontSize bindings find it when they
             // first resolve.
-            Params = new Source.KeyboardParams();
+            Params = new KeyboardParams();
             
             InitializeComponent();
             DataContext = this;
@@ -335,7 +335,7 @@ namespace Belvero.Windows
             catch (Exception error)
             {
                 LogService.WriteLog(LogService.Levels.Error, $"Failed to start transaction from keyboard: {error.Message}");
-                System.Windows.MessageBox.Show(error.Message, "Solvano");
+                MessageBox.Show(error.Message, "Solvano");
             }
         }
 

@@ -68,7 +68,7 @@ namespace Belvero.Windows
         {
             // WorkArea leaves out the taskbar, so the window (350 wide from the XAML) sits at the
             // right edge and spans the usable height.
-            System.Windows.Rect WorkingArea = System.Windows.SystemParameters.WorkArea;
+            Rect WorkingArea = SystemParameters.WorkArea;
             this.Left = WorkingArea.Right - this.Width; //set at the end of the working area
             this.Top = 0; //maximize window
             this.Height = WorkingArea.Bottom;

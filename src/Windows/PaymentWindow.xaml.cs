@@ -100,7 +100,7 @@ namespace Belvero.Windows
                                 // to false, so once the change view is shown the insert view never
                                 // returns for this window.
                                 paymentDispense = true;
-                                Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
+                                Utils.ExecuteUiActionSync(Dispatcher, delegate
                                 {
                                     GridDispense.Visibility = Visibility.Visible;
                                     GridInsert.Visibility = Visibility.Hidden;
@@ -108,7 +108,7 @@ namespace Belvero.Windows
                                     // inserted 2000 shows 500.
                                     TblkToDispense.Text = FormatAmountWithCurrencySymbol(transaction.Inserted - transaction.Requested);
                                     TblkDispensed.Text = FormatAmountWithCurrencySymbol(transaction.Dispensed);
-                                }));
+                                });
                             }
                             else
                             {
@@ -116,17 +116,17 @@ namespace Belvero.Windows
                                 // forced redraws them all.
                                 if ((transaction.Inserted != LastTransaction.Inserted) | forced)
                                 {
-                                    Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
+                                    Utils.ExecuteUiActionSync(Dispatcher, delegate
                                     {
                                         TblkToDispense.Text = FormatAmountWithCurrencySymbol(transaction.Inserted - transaction.Requested);
-                                    }));
+                                    });
                                 }
                                 if ((transaction.Dispensed != LastTransaction.Dispensed) | forced)
                                 {
-                                    Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
+                                    Utils.ExecuteUiActionSync(Dispatcher, delegate
                                     {
                                         TblkDispensed.Text = FormatAmountWithCurrencySymbol(transaction.Dispensed);
-                                    }));
+                                    });
                                 }
                             }
                         }
@@ -134,17 +134,17 @@ namespace Belvero.Windows
                         {
                             if ((LastTransaction.Requested != transaction.Requested) | forced)
                             {
-                                Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
+                                Utils.ExecuteUiActionSync(Dispatcher, delegate
                                 {
                                     TblkRequested.Text = FormatAmountWithCurrencySymbol(transaction.Requested);
-                                }));
+                                });
                             }
                             if ((LastTransaction.Inserted != transaction.Inserted) | forced)
                             {
-                                Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
+                                Utils.ExecuteUiActionSync(Dispatcher, delegate
                                 {
                                     TblkIn.Text = FormatAmountWithCurrencySymbol(transaction.Inserted);
-                                }));
+                                });
                             }
                         }
                     }
@@ -155,29 +155,29 @@ namespace Belvero.Windows
                         if (!paymentDispense)
                         {
                             paymentDispense = true;
-                            Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
+                            Utils.ExecuteUiActionSync(Dispatcher, delegate
                             {
                                 GridDispense.Visibility = Visibility.Visible;
                                 GridInsert.Visibility = Visibility.Hidden;
                                 TblkToDispense.Text = FormatAmountWithCurrencySymbol(transaction.Inserted);
                                 TblkDispensed.Text = FormatAmountWithCurrencySymbol(transaction.Dispensed);
-                            }));
+                            });
                         }
                         // These checks also run right after the switch above, so the same values
                         // may be written twice in one call.
                         if ((transaction.Inserted != LastTransaction.Inserted) | forced)
                         {
-                            Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
+                            Utils.ExecuteUiActionSync(Dispatcher, delegate
                             {
                                 TblkToDispense.Text = FormatAmountWithCurrencySymbol(transaction.Inserted);
-                            }));
+                            });
                         }
                         if ((transaction.Dispensed != LastTransaction.Dispensed) | forced)
                         {
-                            Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
+                            Utils.ExecuteUiActionSync(Dispatcher, delegate
                             {
                                 TblkDispensed.Text = FormatAmountWithCurrencySymbol(transaction.Dispensed);
-                            }));
+                            });
                         }
                     }
                 }
@@ -188,29 +188,29 @@ namespace Belvero.Windows
                     if (!paymentDispense)
                     {
                         paymentDispense = true;
-                        Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
+                        Utils.ExecuteUiActionSync(Dispatcher, delegate
                         {
                             GridDispense.Visibility = Visibility.Visible;
                             GridInsert.Visibility = Visibility.Hidden;
                             TblkToDispense.Text = FormatAmountWithCurrencySymbol(transaction.Requested);
                             TblkDispensed.Text = FormatAmountWithCurrencySymbol(transaction.Dispensed);
-                        }));
+                        });
                     }
                     else
                     {
                         if ((transaction.Requested != LastTransaction.Requested) | forced)
                         {
-                            Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
+                            Utils.ExecuteUiActionSync(Dispatcher, delegate
                             {
                                 TblkToDispense.Text = FormatAmountWithCurrencySymbol(transaction.Requested);
-                            }));
+                            });
                         }
                         if ((transaction.Dispensed != LastTransaction.Dispensed) | forced)
                         {
-                            Utils.ExecuteUiActionSync(Dispatcher, new Action(delegate
+                            Utils.ExecuteUiActionSync(Dispatcher, delegate
                             {
                                 TblkDispensed.Text = FormatAmountWithCurrencySymbol(transaction.Dispensed);
-                            }));
+                            });
                         }
                     }
                 }

@@ -18,11 +18,11 @@ namespace Belvero.Windows
         /// </summary>
         private void SetDownloadUpdate(bool enabled)
         {
-            Action action = new Action(() =>
+            Action action = () =>
             {
                 GridChangelog.Visibility = enabled ? Visibility.Collapsed : Visibility.Visible;
                 GridDownloading.Visibility = enabled ? Visibility.Visible : Visibility.Collapsed;
-            });
+            };
 
             if (Dispatcher.CheckAccess())
                 action();
