@@ -17,7 +17,7 @@ namespace Belvero
     {
         /// <summary>
         /// Shared by every OS user of the till, and created at first use so that the first save
-        /// of any job finds it. It ends with a separator.
+        /// finds it. It ends with a separator.
         /// </summary>
         public static string DataDirectory { get; } = Utils.FixFolderPath(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Solvano"));
 
